@@ -261,7 +261,7 @@ namespace RalraLio.core
         /// targetString is non-empty and equals the "response" value, the whole reply is returned
         /// as jsonObj.
         /// </summary>
-        public async static Task<PossibleObjectResponse> HandlePossibleObjectResponse(HttpResponseMessage httpResponse, string infoEntity, string targetString = "")
+        public async static Task<PossibleObjectResponse> HandlePossibleObjectResponse(HttpResponseMessage httpResponse, string infoEntity = "", string targetString = "")
         {
             var result = new PossibleObjectResponse();
             result.errorMesage = "";

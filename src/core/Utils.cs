@@ -341,5 +341,20 @@ namespace RalraLio.core
         {
             return "yyyy-MM-dd HH:mm:ss";
         }
+        /// <summary>
+        /// Opens the link in the user's browser; where none can be started, the link is shown so
+        /// it can be copied.
+        /// </summary>
+        public static void OpenURL(string url)
+        {
+            try
+            {
+                System.Diagnostics.Process.Start(url);
+            }
+            catch
+            {
+                MessageBox.Show(url, "请在浏览器中打开", MessageBoxButtons.OK);
+            }
+        }
     }
 }

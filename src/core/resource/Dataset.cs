@@ -198,6 +198,11 @@ namespace RalraLio.core.resource
         {
             return ((JArray)mData["columns"]).ToObject<List<ColumnIdentity>>();
         }
+
+        public DatasetIdentity GetIdentity()
+        {
+            return mData.ToObject<DatasetIdentity>();
+        }
         #endregion
 
         #region 上传

@@ -1,0 +1,35 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace RalraLio.components
+{
+    /// <summary>
+    /// A date picker that paints its BackColor, which the plain picker ignores; the value and the
+    /// drop-down calendar work as before.
+    /// </summary>
+    public class ColoredDateTimePicker : DateTimePicker
+    {
+        public ColoredDateTimePicker()
+        {
+            this.SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            int buttonWidth = SystemInformation.VerticalScrollBarWidth;
+            Rectangle textArea = new Rectangle(0, 0, this.Width - buttonWidth, this.Height);
+            using (SolidBrush back = new SolidBrush(this.BackColor))
+            {
+                e.Graphics.FillRectangle(back, this.ClientRectangle);
+            }
+            TextRenderer.DrawText(e.Graphics, this.Text, this.Font, textArea, this.ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.Left);
+            ControlPaint.DrawComboButton(e.Graphics, new Rectangle(this.Width - buttonWidth, 0, buttonWidth, this.Height), this.Enabled ? ButtonState.Flat : ButtonState.Inactive);
+        }
+
+        protected override void OnValueChanged(System.EventArgs eventargs)
+        {
+            base.OnValueChanged(eventargs);
+            this.Invalidate();
+        }
+    }
+}
