@@ -119,7 +119,8 @@ namespace RalraLio.components
             {
                 this.DroppedDown = false;
                 int rows = Math.Max(1, Math.Min(this.mList.Items.Count, this.MaxDropDownItems));
-                this.mDropDown.Items[0].Size = new Size(this.Width, rows * this.mList.ItemHeight + 6);
+                this.mList.Font = this.Font;
+                this.mDropDown.Items[0].Size = new Size(this.Width, rows * (this.Font.Height + 4) + 6);
                 this.mDropDown.Show(this, new Point(0, this.Height));
             }));
         }

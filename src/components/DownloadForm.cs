@@ -37,7 +37,7 @@ namespace RalraLio.components
         public DownloadForm()
         {
             this.Text = "下载数据集";
-            this.ClientSize = new Size(1180, 640);
+            this.ClientSize = new Size(1300, 640);
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             this.MaximizeBox = false;
             this.StartPosition = FormStartPosition.CenterParent;
@@ -47,27 +47,27 @@ namespace RalraLio.components
             this.mSearchInput = new TextBox { Location = new Point(10, 12), Size = new Size(200, 24) };
             this.mSearchInput.KeyDown += (sender, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Search(); } };
             this.Controls.Add(this.mSearchInput);
-            this.Controls.Add(IconButton(Resources.search, new Point(214, 10), (sender, e) => Search()));
-            this.Controls.Add(IconButton(Resources.search_clear, new Point(244, 10), (sender, e) => { this.mSearchInput.Text = ""; Search(); }));
-            this.mTypeBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(280, 12), Size = new Size(130, 24) };
+            this.Controls.Add(IconButton("搜索", Resources.search, new Point(214, 10), (sender, e) => Search()));
+            this.Controls.Add(IconButton("清除", Resources.search_clear, new Point(284, 10), (sender, e) => { this.mSearchInput.Text = ""; Search(); }));
+            this.mTypeBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(360, 12), Size = new Size(130, 24) };
             this.mTypeBox.Items.Add("全部类型");
             this.mTypeBox.SelectedIndex = 0;
             this.mTypeBox.SelectedIndexChanged += (sender, e) => Search();
             this.Controls.Add(this.mTypeBox);
 
             // list, preview, filters
-            TableLayoutPanel listLayout = NewPanel(new Point(10, 50), new Size(300, 580));
-            TableLayoutPanel previewLayout = NewPanel(new Point(320, 50), new Size(400, 580));
-            this.mFilterLayout = NewPanel(new Point(730, 90), new Size(440, 480));
+            TableLayoutPanel listLayout = NewPanel(new Point(10, 50), new Size(280, 580));
+            TableLayoutPanel previewLayout = NewPanel(new Point(300, 50), new Size(390, 580));
+            this.mFilterLayout = NewPanel(new Point(700, 90), new Size(590, 480));
 
-            Button addConditionButton = new Button { Text = "添加条件", Image = Resources.tab_filter, TextImageRelation = TextImageRelation.ImageBeforeText, Location = new Point(730, 50), Size = new Size(110, 30), FlatStyle = FlatStyle.Flat };
+            Button addConditionButton = new Button { Text = "添加条件", Image = Resources.tab_filter, TextImageRelation = TextImageRelation.ImageBeforeText, Location = new Point(700, 50), Size = new Size(110, 30), FlatStyle = FlatStyle.Flat };
             addConditionButton.Click += (sender, e) => { if (this.filterManager != null) this.filterManager.AddCondition(); };
             this.Controls.Add(addConditionButton);
-            this.mStatsLabel = TelsavanUIFactory.Label("", new Size(320, 30), new Point(850, 50));
+            this.mStatsLabel = TelsavanUIFactory.Label("", new Size(460, 30), new Point(820, 50));
             this.mStatsLabel.TextAlign = ContentAlignment.MiddleLeft;
             this.Controls.Add(this.mStatsLabel);
 
-            this.mDownloadButton = new Button { Text = "下载", Location = new Point(1050, 585), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(66, 133, 244), ForeColor = Color.White };
+            this.mDownloadButton = new Button { Text = "下载", Location = new Point(1170, 585), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(66, 133, 244), ForeColor = Color.White };
             this.mDownloadButton.Click += (sender, e) => Download();
             this.Controls.Add(this.mDownloadButton);
 
@@ -87,9 +87,9 @@ namespace RalraLio.components
             this.Load += new EventHandler(DownloadForm_Load);
         }
 
-        private Button IconButton(Image image, Point location, EventHandler onClick)
+        private Button IconButton(string text, Image image, Point location, EventHandler onClick)
         {
-            Button button = new Button { Image = image, Location = location, Size = new Size(28, 28), FlatStyle = FlatStyle.Flat };
+            Button button = new Button { Text = text, Image = image, TextImageRelation = TextImageRelation.ImageBeforeText, Location = location, Size = new Size(66, 28), FlatStyle = FlatStyle.Flat };
             button.FlatAppearance.BorderSize = 0;
             button.Click += onClick;
             return button;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Office.Tools;
-using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Microsoft.Office.Interop.Excel
 {
@@ -92,6 +91,7 @@ namespace Microsoft.Office.Interop.Excel
             {
                 mGrid.Columns[c].HeaderText = ColumnName(c + 1);
                 mGrid.Columns[c].SortMode = DataGridViewColumnSortMode.NotSortable;
+                mGrid.Columns[c].MinimumWidth = 60;
             }
             for (int r = 0; r < rows; r++)
             {

@@ -19,6 +19,7 @@ namespace RalraLio.Stubs.Server
     {
         const string DateFormat = "yyyy-MM-dd HH:mm:ss";
         static readonly string[] NumberTypes = { "SHORT", "INT", "LONG", "FLOAT", "DOUBLE", "DECIMAL" };
+        static readonly string[] IntegerTypes = { "SHORT", "INT", "LONG" };
 
         readonly HttpListener mListener = new HttpListener();
         readonly JObject mData;
@@ -300,7 +301,8 @@ namespace RalraLio.Stubs.Server
                     JToken cell = item[(string)column["name"]];
                     string text = cell == null || cell.Type == JTokenType.Null ? null : CellText(cell);
                     double? number = text != null && NumberTypes.Contains((string)column["fdType"]) ? ParseNumber(text) : null;
-                    row.Add(number.HasValue ? new JValue(number.Value) : new JValue(text));
+                    bool whole = number.HasValue && IntegerTypes.Contains((string)column["fdType"]) && number.Value == Math.Floor(number.Value);
+                    row.Add(whole ? new JValue((long)number.Value) : number.HasValue ? new JValue(number.Value) : new JValue(text));
                 }
                 rows.Add(row);
             }

@@ -17,9 +17,9 @@ namespace RalraLio.core.resource
             return await DatasetList.CreateInstance(userToken, filter);
         }
 
-        public static async Task<Dataset> GetDatasetAsync(string userToken, string datasetId, DatasetFilter filter = null)
+        public static async Task<Dataset> GetDatasetAsync(string userToken, string datasetId, DatasetFilter filter = null, int limit = -1)
         {
-            return await Dataset.CreateInstance(userToken, datasetId, filter);
+            return await Dataset.CreateInstance(userToken, datasetId, filter, limit);
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace RalraLio.core.resource
         /// </summary>
         public static async Task<Dataset> GetDatasetPreviewAsync(string userToken, string datasetId)
         {
-            return await Dataset.CreateInstance(userToken, datasetId, null, 0);
+            return await GetDatasetAsync(userToken, datasetId, null, 0);
         }
 
         public static async Task<ColumnData> GetColumnDataAsync(string userToken, string datasetId, string fdId, int offset, int limit)
