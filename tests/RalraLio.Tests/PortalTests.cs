@@ -26,7 +26,7 @@ namespace RalraLio.Tests
             {
                 string token = portal.SignIn();
                 DatasetList all = TestHost.Wait(TelsavanExcelAPI.GetDatasetListAsync(token, new DatasetListFilter()));
-                Assert.Equal(4, all.GetList().Count);
+                Assert.Equal(5, all.GetList().Count);
                 DatasetList byKeyword = TestHost.Wait(TelsavanExcelAPI.GetDatasetListAsync(token, new DatasetListFilter { keyword = "customer" }));
                 Assert.Equal(new[] { "Customer List" }, byKeyword.GetList().Select(d => d.name));
                 DatasetList byType = TestHost.Wait(TelsavanExcelAPI.GetDatasetListAsync(token, new DatasetListFilter { type = "MYSQL" }));
@@ -183,7 +183,7 @@ namespace RalraLio.Tests
             {
                 string token = portal.SignIn();
                 List<DatasetTypeIdentity> types = TestHost.Wait(TelsavanExcelAPI.GetDatasetTypesAsync(token));
-                Assert.Equal(new[] { "EXCEL", "CSV", "MYSQL", "SHENCE" }, types.Select(t => t.value));
+                Assert.Equal(new[] { "EXCEL", "CSV", "MYSQL", "SHENCE", "POSTGRESQL" }, types.Select(t => t.value));
                 Assert.Equal("Excel 文件", types[0].text);
                 Assert.Null(TestHost.Wait(TelsavanExcelAPI.GetDatasetTypesAsync("not-a-session")));
 
