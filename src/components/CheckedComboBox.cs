@@ -42,7 +42,6 @@ namespace RalraLio.components
     public class CheckedComboBox : ComboBox
     {
         internal readonly CheckedListBox mList = new CheckedListBox();
-        private readonly ToolStripDropDown mDropDown = new ToolStripDropDown();
         private int mPendingIndex = -1;
         private CheckState mPendingState;
 
@@ -53,11 +52,10 @@ namespace RalraLio.components
         {
             this.DropDownStyle = ComboBoxStyle.DropDown;
             this.mList.CheckOnClick = true;
-            this.mList.BorderStyle = BorderStyle.None;
+            this.mList.IntegralHeight = false;
+            this.mList.Visible = false;
             this.mList.ItemCheck += new ItemCheckEventHandler(MList_ItemCheck);
-            ToolStripControlHost host = new ToolStripControlHost(this.mList) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false };
-            this.mDropDown.Padding = Padding.Empty;
-            this.mDropDown.Items.Add(host);
+            this.mList.Leave += (sender, e) => this.mList.Visible = false;
         }
 
         public new CheckedListBox.ObjectCollection Items
@@ -114,14 +112,27 @@ namespace RalraLio.components
         protected override void OnDropDown(EventArgs e)
         {
             base.OnDropDown(e);
-            // The plain list of the combo box stays closed; the check boxes drop down instead.
+            // The plain list of the combo box stays closed; the check boxes drop down instead, on
+            // top of the window, just below the box.
             this.BeginInvoke((Action)(() =>
             {
                 this.DroppedDown = false;
+                Form form = this.FindForm();
+                if (form == null)
+                {
+                    return;
+                }
+                if (this.mList.Parent != form)
+                {
+                    form.Controls.Add(this.mList);
+                }
                 int rows = Math.Max(1, Math.Min(this.mList.Items.Count, this.MaxDropDownItems));
                 this.mList.Font = this.Font;
-                this.mDropDown.Items[0].Size = new Size(this.Width, rows * (this.Font.Height + 4) + 6);
-                this.mDropDown.Show(this, new Point(0, this.Height));
+                Point location = form.PointToClient(this.PointToScreen(new Point(0, this.Height)));
+                this.mList.Bounds = new Rectangle(location, new Size(this.Width, rows * (this.Font.Height + 4) + 6));
+                this.mList.Visible = true;
+                this.mList.BringToFront();
+                this.mList.Focus();
             }));
         }
 

@@ -22,7 +22,14 @@ namespace RalraLio.components
             {
                 e.Graphics.FillRectangle(back, this.ClientRectangle);
             }
-            TextRenderer.DrawText(e.Graphics, this.Text, this.Font, textArea, this.ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.Left);
+            // A long format is drawn smaller rather than cut off.
+            Font font = this.Font;
+            int textWidth = TextRenderer.MeasureText(this.Text, font).Width;
+            if (textWidth > textArea.Width)
+            {
+                font = new Font(font.FontFamily, font.Size * textArea.Width / textWidth);
+            }
+            TextRenderer.DrawText(e.Graphics, this.Text, font, textArea, this.ForeColor, TextFormatFlags.VerticalCenter | TextFormatFlags.Left | TextFormatFlags.SingleLine);
             ControlPaint.DrawComboButton(e.Graphics, new Rectangle(this.Width - buttonWidth, 0, buttonWidth, this.Height), this.Enabled ? ButtonState.Flat : ButtonState.Inactive);
         }
 

@@ -99,7 +99,7 @@ namespace RalraLio.components
                 label.Text = "最近一次下载";
                 label.Font = new Font(label.Font.Name, 8, FontStyle.Regular);
                 label.BackColor = Color.Transparent;
-                label.ForeColor = Color.FromArgb(0x666666);
+                label.ForeColor = Color.FromArgb(0x66, 0x66, 0x66);
                 label.Location = new Point(5, 3);
                 label.AutoSize = true;
                 this.Controls.Add(label);

@@ -84,7 +84,7 @@ namespace RalraLio.components
             this.datasetManager.completedEvent += HideLoading;
             this.datasetManager.downloadedEvent += DatasetManager_downloaded;
 
-            this.Load += new EventHandler(DownloadForm_Load);
+            this.Shown += new EventHandler(DownloadForm_Shown);
         }
 
         private Button IconButton(string text, Image image, Point location, EventHandler onClick)
@@ -102,8 +102,10 @@ namespace RalraLio.components
             return panel;
         }
 
-        private async void DownloadForm_Load(object sender, EventArgs e)
+        private async void DownloadForm_Shown(object sender, EventArgs e)
         {
+            // Painted first, so the loading cover is a snapshot of this window.
+            this.Update();
             this.listManager.fetchDatasetList();
             List<DatasetTypeIdentity> types = await TelsavanExcelAPI.GetDatasetTypesAsync(Globals.ThisAddIn.currentUser.GetToken());
             if (types != null)
