@@ -12,7 +12,7 @@ namespace RalraLio
     /// The add-in Excel loads. On Startup the stored machine id, server address and login are
     /// restored, and the command pane is docked as a task pane.
     /// </summary>
-    public partial class ThisAddIn : AddInBase
+    public class ThisAddIn : AddInBase
     {
         public User currentUser = new User();
         public App currentApp = new App();

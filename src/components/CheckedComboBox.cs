@@ -136,6 +136,16 @@ namespace RalraLio.components
             }));
         }
 
+        protected override void OnParentChanged(EventArgs e)
+        {
+            base.OnParentChanged(e);
+            // A box taken out of its row takes its drop-down out of the window too.
+            if (this.Parent == null && this.mList.Parent != null)
+            {
+                this.mList.Parent.Controls.Remove(this.mList);
+            }
+        }
+
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
             // The text is the checked names; it is not typed.
