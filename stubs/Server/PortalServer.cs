@@ -109,7 +109,7 @@ namespace RalraLio.Stubs.Server
             if (request.HttpMethod == "GET" && path == "excel/supported-display-type") return DisplayTypes();
             if (request.HttpMethod == "GET" && path == "excel/windows-plugin-info") return Ok(mData["pluginInfo"]);
             if (request.HttpMethod == "POST" && parts.Length == 3 && parts[0] == "data-source" && parts[2] == "data") return Data(parts[1], body);
-            if (request.HttpMethod == "POST" && parts.Length == 3 && parts[0] == "data-source" && parts[2] == "stats") return Stats(parts[1], body);
+            if (request.HttpMethod == "POST" && parts.Length == 3 && parts[0] == "data-source" && parts[2] == "stats") return Data(parts[1], body, true);
             if (request.HttpMethod == "PUT" && path == "ds-info/column/values-v2") return ColumnValues(body);
             if (request.HttpMethod == "PUT" && path == "ds-info/column/stats") return ColumnStats(body);
             if (request.HttpMethod == "POST" && path == "public-api/upload-dataset") return Upload(body);
@@ -175,13 +175,15 @@ namespace RalraLio.Stubs.Server
             return Ok(types);
         }
 
-        JObject Data(string dsId, JObject body)
+        /// <summary>The rows that pass the filters (at most "limit" of them), or with statsOnly just their counts.</summary>
+        JObject Data(string dsId, JObject body, bool statsOnly = false)
         {
             JObject ds = FindDataset(dsId);
             if (ds == null) return Fail("2001", "数据集不存在");
             string error;
             List<JArray> rows = FilterRows(ds, body["filters"] as JArray, out error);
             if (rows == null) return Fail("2002", error);
+            if (statsOnly) return Ok(new JObject { ["rowCount"] = rows.Count, ["colCount"] = ds["columns"].Count() });
             int limit = body["limit"] != null ? (int)body["limit"] : rows.Count;
             JObject result = new JObject
             {
@@ -196,16 +198,6 @@ namespace RalraLio.Stubs.Server
                 ["preview"] = new JArray(rows.Take(limit)),
             };
             return Ok(result);
-        }
-
-        JObject Stats(string dsId, JObject body)
-        {
-            JObject ds = FindDataset(dsId);
-            if (ds == null) return Fail("2001", "数据集不存在");
-            string error;
-            List<JArray> rows = FilterRows(ds, body["filters"] as JArray, out error);
-            if (rows == null) return Fail("2002", error);
-            return Ok(new JObject { ["rowCount"] = rows.Count, ["colCount"] = ds["columns"].Count() });
         }
 
         /// <summary>The column's cells, with the data set and the column's index, or an error.</summary>

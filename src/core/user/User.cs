@@ -1,5 +1,4 @@
 using RalraLio.core.interfaces;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Net.Http;
 using System.Text;
