@@ -16,6 +16,8 @@ namespace RalraLio.components
 
         protected override void OnPaint(PaintEventArgs e)
         {
+            // The base picker paints first: under Mono that lays out the parts it hit-tests for edits.
+            base.OnPaint(e);
             int buttonWidth = SystemInformation.VerticalScrollBarWidth;
             Rectangle textArea = new Rectangle(0, 0, this.Width - buttonWidth, this.Height);
             using (SolidBrush back = new SolidBrush(this.BackColor))
