@@ -131,7 +131,10 @@ namespace RalraLio.components
             {
                 MessageBox.Show(string.Format("当前版本：{0}\n已是最新版本", currentVersion), "关于", MessageBoxButtons.OK);
             }
-            else if (MessageBox.Show(string.Format("当前版本：{0}\n最新版本：{1}\n是否前往下载？", currentVersion, serverVersion), "关于", MessageBoxButtons.YesNo) == DialogResult.Yes)
+            else if (MessageBox.Show(
+                string.Format("当前版本：{0}\n最新版本：{1}\n是否前往下载？", currentVersion, serverVersion),
+                "关于",
+                MessageBoxButtons.YesNo) == DialogResult.Yes)
             {
                 Utils.OpenURL(app.GetDownloadSiteURL());
             }

@@ -60,14 +60,30 @@ namespace RalraLio.components
             TableLayoutPanel previewLayout = NewPanel(new Point(300, 50), new Size(390, 580));
             this.mFilterLayout = NewPanel(new Point(700, 90), new Size(590, 480));
 
-            Button addConditionButton = new Button { Text = "添加条件", Image = Resources.tab_filter, TextImageRelation = TextImageRelation.ImageBeforeText, Location = new Point(700, 50), Size = new Size(110, 30), FlatStyle = FlatStyle.Flat };
+            Button addConditionButton = new Button
+            {
+                Text = "添加条件",
+                Image = Resources.tab_filter,
+                TextImageRelation = TextImageRelation.ImageBeforeText,
+                Location = new Point(700, 50),
+                Size = new Size(110, 30),
+                FlatStyle = FlatStyle.Flat,
+            };
             addConditionButton.Click += (sender, e) => { if (this.filterManager != null) this.filterManager.AddCondition(); };
             this.Controls.Add(addConditionButton);
             this.mStatsLabel = TelsavanUIFactory.Label("", new Size(460, 30), new Point(820, 50));
             this.mStatsLabel.TextAlign = ContentAlignment.MiddleLeft;
             this.Controls.Add(this.mStatsLabel);
 
-            this.mDownloadButton = new Button { Text = "下载", Location = new Point(1170, 585), Size = new Size(120, 40), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(66, 133, 244), ForeColor = Color.White };
+            this.mDownloadButton = new Button
+            {
+                Text = "下载",
+                Location = new Point(1170, 585),
+                Size = new Size(120, 40),
+                FlatStyle = FlatStyle.Flat,
+                BackColor = Color.FromArgb(66, 133, 244),
+                ForeColor = Color.White,
+            };
             this.mDownloadButton.Click += (sender, e) => Download();
             this.Controls.Add(this.mDownloadButton);
 
@@ -89,7 +105,15 @@ namespace RalraLio.components
 
         private Button IconButton(string text, Image image, Point location, EventHandler onClick)
         {
-            Button button = new Button { Text = text, Image = image, TextImageRelation = TextImageRelation.ImageBeforeText, Location = location, Size = new Size(66, 28), FlatStyle = FlatStyle.Flat };
+            Button button = new Button
+            {
+                Text = text,
+                Image = image,
+                TextImageRelation = TextImageRelation.ImageBeforeText,
+                Location = location,
+                Size = new Size(66, 28),
+                FlatStyle = FlatStyle.Flat,
+            };
             button.FlatAppearance.BorderSize = 0;
             button.Click += onClick;
             return button;
@@ -138,7 +162,8 @@ namespace RalraLio.components
                 return;
             }
             this.filterManager = new DatasetFilterManager(dataset, this.mFilterLayout);
-            this.filterManager.filterUpdateEvent += (sender, e) => RefreshStats();
+            // A removed row notifies before it leaves the manager: count once the event is over.
+            this.filterManager.filterUpdateEvent += (sender, e) => this.BeginInvoke(new Action(RefreshStats));
             this.filterManager.loadingEvent += ShowLoading;
             this.filterManager.completedEvent += HideLoading;
             RefreshStats();

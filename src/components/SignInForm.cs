@@ -51,7 +51,15 @@ namespace RalraLio.components
             this.mErrorLabel = new Label { ForeColor = Color.FromArgb(220, 53, 69), Location = new Point(20, 215), Size = new Size(360, 40), AutoEllipsis = true };
             this.Controls.Add(this.mErrorLabel);
 
-            this.mSignInButton = new Button { Text = "登录", Location = new Point(110, 265), Size = new Size(250, 36), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(66, 133, 244), ForeColor = Color.White };
+            this.mSignInButton = new Button
+            {
+                Text = "登录",
+                Location = new Point(110, 265),
+                Size = new Size(250, 36),
+                FlatStyle = FlatStyle.Flat,
+                BackColor = Color.FromArgb(66, 133, 244),
+                ForeColor = Color.White,
+            };
             this.mSignInButton.Click += new EventHandler(SignInButton_Click);
             this.Controls.Add(this.mSignInButton);
             this.AcceptButton = this.mSignInButton;
