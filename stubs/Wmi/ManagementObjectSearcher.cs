@@ -1,7 +1,7 @@
 // Stand-in for Windows Management Instrumentation (System.Management). Mono's System.Management
 // throws NotImplementedException, so Storage's machine check could never pass. Only the members
 // Storage calls are here: "SELECT * FROM Win32_BIOS" gives one row read from this machine's DMI
-// data (or /etc/machine-id); any other query gives no rows.
+// data (or /etc/machine-id), none when neither can be read; any other query gives no rows.
 using System.Collections.Generic;
 using System.IO;
 
@@ -19,11 +19,13 @@ namespace System.Management
         public IEnumerable<ManagementObject> Get()
         {
             List<ManagementObject> rows = new List<ManagementObject>();
-            if (string.Equals(mQuery.Trim(), "SELECT * FROM Win32_BIOS", StringComparison.OrdinalIgnoreCase))
+            string serial = ReadFirst("", "/sys/class/dmi/id/product_serial", "/etc/machine-id");
+            // Nothing to identify the machine by: no row, as WMI with nothing to report.
+            if (serial.Length > 0 && string.Equals(mQuery.Trim(), "SELECT * FROM Win32_BIOS", StringComparison.OrdinalIgnoreCase))
             {
                 ManagementObject bios = new ManagementObject();
                 bios["Manufacturer"] = ReadFirst("unknown", "/sys/class/dmi/id/bios_vendor");
-                bios["SerialNumber"] = ReadFirst("", "/sys/class/dmi/id/product_serial", "/etc/machine-id");
+                bios["SerialNumber"] = serial;
                 rows.Add(bios);
             }
             return rows;
