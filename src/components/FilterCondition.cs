@@ -38,6 +38,7 @@ namespace RalraLio.components
         private List<ColumnIdentity> mFields;
         private List<FilterOperand> mOperands;
         private ListItemModel mListItemModel;
+        private int mInputsVersion;//counts ClearInputControls, so a late reply can tell its inputs are gone
         public bool IsValid { get {
                 return manager != null && mFields != null;
             } }
@@ -512,6 +513,7 @@ namespace RalraLio.components
             this.mItemsBox = null;
             this.mDateTimePickerInput1 = this.mDateTimePickerInput2 = null;
             this.mRangeLabel = this.mNotionLabel = null;
+            this.mInputsVersion++;
         }
         /// <summary>
         /// According to Field[EnumMeasureType, EnumFilterType], layout the condition component UI
@@ -646,9 +648,11 @@ namespace RalraLio.components
             //add a loading effect first
             this.Disable();
             
+            int inputsVersion = this.mInputsVersion;
             ColumnStats columnStats = await TelsavanExcelAPI.GetColumnStatsAsync(Globals.ThisAddIn.currentUser.GetToken(),
                                     datasetIdentity.dsId, columnIdentity.fdId, columnIdentity.name);
-            if (columnStats.IsValid())
+            // Stats that come back after the inputs were rebuilt have no label left to fill.
+            if (columnStats.IsValid() && inputsVersion == this.mInputsVersion)
             {
                 // Max/min text is only written when isDateTime is true. Every call shown passes
                 // the default value, true.
@@ -753,10 +757,16 @@ namespace RalraLio.components
         private async void PopulateListItemsAsync(DatasetIdentity datasetIdentity, ColumnIdentity columnIdentity, int offset = 0, int limit = 200)
         {
             this.Disable();
+            int inputsVersion = this.mInputsVersion;
             ColumnData columnData = await TelsavanExcelAPI.GetColumnDataAsync(Globals.ThisAddIn.currentUser.GetToken(),
                                     datasetIdentity.dsId, columnIdentity.fdId, offset, limit);
 
             this.Enable();
+            // A page for inputs that were rebuilt meanwhile is dropped.
+            if (inputsVersion != this.mInputsVersion)
+            {
+                return;
+            }
             if (columnData.IsValid())
             {
                 this.mItemsBox = new CheckedComboBox
@@ -793,9 +803,14 @@ namespace RalraLio.components
                     return;
                 }
                 this.Disable();
+                int inputsVersion = this.mInputsVersion;
                 ColumnData columnData = await TelsavanExcelAPI.GetColumnDataAsync(Globals.ThisAddIn.currentUser.GetToken(),
                                                     datasetIdetity.dsId, columnIdentity.fdId, this.mListItemModel.count, 200);
                 this.Enable();
+                if (inputsVersion != this.mInputsVersion)
+                {
+                    return;
+                }
                 if (columnData.IsValid())
                 {
                     this.BuildListItems(columnData, this.mListItemModel.count);

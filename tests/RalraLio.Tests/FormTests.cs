@@ -79,6 +79,19 @@ namespace RalraLio.Tests
                 FilterCondition listRow = (FilterCondition)panel.Controls[0], rangeRow = (FilterCondition)panel.Controls[1];
                 Assert.Equal(new[] { "订单号", "区域", "产品", "下单日期" }, listRow.mFieldBox.Items.Cast<string>());
 
+                // a row changed while its values or stats still load keeps only its new inputs
+                int loading = 0;
+                manager.loadingEvent += () => loading++;
+                manager.completedEvent += () => loading--;
+                listRow.mFieldBox.SelectedIndex = 1;
+                listRow.mOperandsBox.SelectedIndex = 0;
+                rangeRow.mFieldBox.SelectedIndex = 3;
+                rangeRow.mOperandsBox.SelectedIndex = 3;
+                listRow.mFieldBox.SelectedIndex = 0;
+                rangeRow.mFieldBox.SelectedIndex = 0;
+                TestHost.WaitFor(() => loading == 0);
+                Assert.Null(listRow.mItemsBox);
+
                 // 区域 包含 华东, 华南: the values load from the server, and a check is seen as it is made
                 listRow.mFieldBox.SelectedIndex = 1;
                 Assert.Equal(new[] { "包含", "不包含" }, listRow.mOperandsBox.Items.Cast<string>());
