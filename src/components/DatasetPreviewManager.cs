@@ -47,7 +47,17 @@ namespace RalraLio.components
                 loadingEvent();
             }
 
-            var datasetWrapper = await TelsavanExcelAPI.GetDatasetPreviewAsync(Globals.ThisAddIn.currentUser.GetToken(), this.dataset.id);
+            DatasetIdentity requested = this.dataset;
+            var datasetWrapper = await TelsavanExcelAPI.GetDatasetPreviewAsync(Globals.ThisAddIn.currentUser.GetToken(), requested.id);
+            // A late reply for a data set that is no longer chosen only ends its loading.
+            if (requested != this.dataset)
+            {
+                if (completedEvent != null)
+                {
+                    completedEvent();
+                }
+                return;
+            }
 
             if (datasetWrapper.IsValid())
             {
