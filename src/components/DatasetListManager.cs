@@ -210,6 +210,11 @@ namespace RalraLio.components
         /// </summary>
         private void buildDatasetList()
         {
+            // Disposing a button also takes it out of the layout.
+            while (datasetTableLayout.Controls.Count > 0)
+            {
+                datasetTableLayout.Controls[0].Dispose();
+            }
             datasetTableLayout.Controls.Clear();
             datasetTableLayout.RowStyles.Clear();
             datasetTableLayout.RowCount = 0;

@@ -99,6 +99,10 @@ namespace RalraLio.components
         /// </summary>
         private void BuildPreview()
         {
+            while (previewTableLayout.Controls.Count > 0)
+            {
+                previewTableLayout.Controls[0].Dispose();
+            }
             previewTableLayout.Controls.Clear();
             previewTableLayout.RowStyles.Clear();
             previewTableLayout.RowCount = 0;

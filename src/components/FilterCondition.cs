@@ -433,9 +433,11 @@ namespace RalraLio.components
             try
             {
                 // Using CreateGraphics
-                Graphics g = this.CreateGraphics();
-                dpiX = g.DpiX;
-                dpiY = g.DpiY;
+                using (Graphics g = this.CreateGraphics())
+                {
+                    dpiX = g.DpiX;
+                    dpiY = g.DpiY;
+                }
             }
             catch
             {
@@ -466,7 +468,7 @@ namespace RalraLio.components
             return new Point(control.Location.X + control.Size.Width + (useSmallPadding ? mControlSmallPadding : mControlPadding), y);
         }
         /// <summary>
-        /// Removes every input control and sets its field to null. GetDescription,
+        /// Removes and disposes every input control and sets its field to null. GetDescription,
         /// CollectFilterValues and IsOk use null to mean "not present in the current mode". The
         /// list count is reset so that a new list starts at offset 0.
         /// </summary>
@@ -478,30 +480,37 @@ namespace RalraLio.components
                 if (mTextInput1 != null)
                 {
                     this.Controls.Remove(this.mTextInput1);
+                    this.mTextInput1.Dispose();
                 }
                 if (mTextInput2 != null)
                 {
                     this.Controls.Remove(this.mTextInput2);
+                    this.mTextInput2.Dispose();
                 }
                 if (mDateTimePickerInput1 != null)
                 {
                     this.Controls.Remove(this.mDateTimePickerInput1);
+                    this.mDateTimePickerInput1.Dispose();
                 }
                 if (mDateTimePickerInput2 != null)
                 {
                     this.Controls.Remove(this.mDateTimePickerInput2);
+                    this.mDateTimePickerInput2.Dispose();
                 }
                 if (mNotionLabel != null)
                 {
                     this.Controls.Remove(this.mNotionLabel);
+                    this.mNotionLabel.Dispose();
                 }
                 if (mRangeLabel != null)
                 {
                     this.Controls.Remove(this.mRangeLabel);
+                    this.mRangeLabel.Dispose();
                 }
                 if (mItemsBox != null)
                 {
                     this.Controls.Remove(this.mItemsBox);
+                    this.mItemsBox.Dispose();
                 }
                 // mListItemModel exists only when Register received a manager. Without it this
                 // line throws, and the empty catch skips it, while the fields below are still set
