@@ -110,9 +110,8 @@ namespace RalraLio.worksheet
             Workbook workbook = Globals.ThisAddIn.Application.ActiveWorkbook;
             foreach (Worksheet sheet in workbook.Worksheets)
             {
-                // Plain ordinal comparison, so names differing only in case count as different
-                // here.
-                if(sheet.Name == dsName)
+                // Excel refuses a name that differs from another sheet's only in case.
+                if(String.Equals(sheet.Name, dsName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

@@ -11,6 +11,7 @@ namespace RalraLio.Tests
             ThisAddIn addIn = TestHost.NewAddIn();
             Assert.Equal("销售订单", WorksheetExtension.WorksheetNameForDataset("销售订单", "ds10001"));
             Assert.Equal("Sheet1ds100", WorksheetExtension.WorksheetNameForDataset("Sheet1", "ds10001"));
+            Assert.Equal("SHEET1ds100", WorksheetExtension.WorksheetNameForDataset("SHEET1", "ds10001"));
 
             string longName = "2026年第四季度全国用户满意度问卷调查结果汇总表（含各省市分项）";
             string shortened = WorksheetExtension.WorksheetNameForDataset(longName, "ds10004");
