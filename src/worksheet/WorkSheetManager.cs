@@ -106,11 +106,10 @@ namespace RalraLio.worksheet
             Excel.Range usedRange = worksheet.UsedRange;
             int colCount = usedRange.Columns.Count;
             int rowCount = usedRange.Rows.Count;
-            // Only the header row, or nothing at all, is treated as empty. The result is still
-            // returned as valid, carrying only the message.
+            // Only the header row, or nothing at all, is treated as empty, and is not valid.
             if (rowCount <= 1)
             {
-                return new ValidateResult(true, "数据为空，无法上传。请填写数据后再上传");
+                return new ValidateResult(false, "数据为空，无法上传。请填写数据后再上传");
             }
 
             return new ValidateResult(true, null);
@@ -316,7 +315,8 @@ namespace RalraLio.worksheet
                 }
                 else if (isNumberType != null && isNumberType[0])
                 {
-                    string tmpvalue = Convert.ToString(rtnVal);
+                    // The stored value, as for several cells; the shown text may be rounded.
+                    string tmpvalue = Convert.ToString(valOnly);
                     try
                     {
                         // NumberStyles.Any accepts thousands separators, currency symbols and
@@ -327,7 +327,7 @@ namespace RalraLio.worksheet
                     }
                     catch
                     {
-                        tmpvalue = Convert.ToString(rtnVal);
+                        tmpvalue = Convert.ToString(valOnly);
                     }
                     cv.strVal = tmpvalue;
                 }
