@@ -323,7 +323,7 @@ namespace RalraLio.worksheet
                         // exponents. For example, "1,234.50" becomes "1234.50". Text that cannot
                         // be parsed is passed through unchanged.
                         tmpvalue = decimal.Parse(tmpvalue
-                            , NumberStyles.Any).ToString();
+                            , NumberStyles.Any).ToString(CultureInfo.InvariantCulture);
                     }
                     catch
                     {
@@ -395,7 +395,7 @@ namespace RalraLio.worksheet
                         try
                         {
                             tmpvalue = decimal.Parse(tmpvalue
-                                , NumberStyles.Any).ToString();
+                                , NumberStyles.Any).ToString(CultureInfo.InvariantCulture);
 
                         }
                         catch

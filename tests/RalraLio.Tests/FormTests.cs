@@ -152,6 +152,12 @@ namespace RalraLio.Tests
                 Assert.Contains(Enumerable.Range(0, after.CountRows()).Select(after.GetRow), row => row[1] == "Suzhou" && row[2] == "7");
                 Assert.Equal(4, after.CountRows());
 
+                // a decimal comma in the user's culture still goes to the server as a point
+                sheet.Cells[3, 3].Value = 2.5;
+                TestHost.InCulture("de-DE", () => Assert.Equal("上传成功", TestHost.Wait(pane.UploadActiveSheet())));
+                after = TestHost.Wait(TelsavanExcelAPI.GetDatasetAsync(token, "ds10002"));
+                Assert.Contains(Enumerable.Range(0, after.CountRows()).Select(after.GetRow), row => row[1] == "Suzhou" && row[2] == "2.5");
+
                 sheet.Cells[1, 2].Value = "town";
                 Assert.Equal("为避免对原有数据集产生影响，禁止修改表头", TestHost.Wait(pane.UploadActiveSheet()));
                 sheet.Cells[1, 2].Value = "city";
