@@ -104,6 +104,9 @@ namespace RalraLio.Tests
                 Assert.Equal(90, max);
                 Assert.Equal(3, min);
                 Assert.Equal(295 / 12.0, avg, 6);
+                avg = 0;
+                TestHost.InCulture("de-DE", () => Assert.True(quantity.GetAvg(out avg)));
+                Assert.Equal(295 / 12.0, avg, 6);
 
                 ColumnStats date = TestHost.Wait(TelsavanExcelAPI.GetColumnStatsAsync(token, "ds10001", "f_date", "下单日期"));
                 Assert.Equal("2026-08-19 12:00:00", date.max);

@@ -1,6 +1,7 @@
 using RalraLio.core.interfaces;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -29,21 +30,21 @@ namespace RalraLio.core.resource
         public string avg { get; set; }
 
         /// <summary>
-        /// Returns false when max is null or not a number in the current culture's format, leaving
-        /// outResult at 0.
+        /// Returns false when max is null or not a number as the server writes it, with a decimal
+        /// point in every culture, leaving outResult at 0.
         /// </summary>
         public bool GetMax(out double outResult)
         {
-            return Double.TryParse(max, out outResult);
+            return Double.TryParse(max, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out outResult);
         }
         public bool GetMin(out double outResult)
         {
-            return Double.TryParse(min, out outResult);
+            return Double.TryParse(min, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out outResult);
         }
 
         public bool GetAvg(out double outResult)
         {
-            return Double.TryParse(avg, out outResult);
+            return Double.TryParse(avg, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out outResult);
         }
 
         /// <summary>
