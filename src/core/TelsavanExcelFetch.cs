@@ -159,8 +159,8 @@ namespace RalraLio.core
                         theErrorMessage = "用户暂未登录或账户已过期，请尝试重新登录。";
                     }
                     // A status without a usable message yields the generic "unknown error" text.
-                    // The re-login text survives only when the message field was also read.
-                    refErrorMessage = extractMessageSucceeded && theErrorMessage.Length > 0 ? theErrorMessage : "未知错误";
+                    // Status 1004 keeps the re-login text even without a message field.
+                    refErrorMessage = theErrorMessage.Length > 0 ? theErrorMessage : "未知错误";
                     return false;
                 }
             }
@@ -176,9 +176,9 @@ namespace RalraLio.core
                     isTokenDirty = true;
                     theErrorMessage = "用户暂未登录或账户已过期，请尝试重新登录。";
                 }
-                // When only error_code is present, the message becomes "unknown error", even for
+                // When only error_code is present, the message becomes "unknown error", except for
                 // 401.
-                refErrorMessage = jsonErrorMsgExists && theErrorMessage.Length > 0 ? theErrorMessage : "未知错误";
+                refErrorMessage = theErrorMessage.Length > 0 ? theErrorMessage : "未知错误";
                 return false;
             }
             return true;

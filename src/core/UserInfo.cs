@@ -18,8 +18,8 @@ namespace RalraLio.core {
             JObject rst = new JObject();
             rst["email"] = this.email;
             rst["domain"] = this.domain;
-            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(password);
-            rst["password"] = System.Convert.ToBase64String(bytes);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(password ?? "");
+            rst["password"] = password == null ? null : System.Convert.ToBase64String(bytes);
             return rst;
         }
     }

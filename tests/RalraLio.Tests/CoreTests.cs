@@ -32,11 +32,11 @@ namespace RalraLio.Tests
 
         [Theory]
         [InlineData("{\"result\":\"fail\",\"error\":{\"status\":\"1004\",\"message\":\"expired\"}}", false, Relogin, true)]
-        [InlineData("{\"error\":{\"status\":\"1004\"}}", false, "未知错误", true)]
+        [InlineData("{\"error\":{\"status\":\"1004\"}}", false, Relogin, true)]
         [InlineData("{\"error\":{\"message\":\"数据集不存在\"}}", false, "数据集不存在", false)]
         [InlineData("{\"error\":{},\"error_message\":\"flat\"}", false, "flat", false)]
         [InlineData("{\"error_code\":\"401\",\"error_message\":\"x\"}", false, Relogin, true)]
-        [InlineData("{\"error_code\":\"401\"}", false, "未知错误", true)]
+        [InlineData("{\"error_code\":\"401\"}", false, Relogin, true)]
         [InlineData("{\"result\":\"ok\",\"response\":{}}", true, "untouched", false)]
         public void CheckResponseWithErrorCode_reads_every_error_shape(string json, bool ok, string message, bool dirty)
         {

@@ -148,13 +148,14 @@ namespace RalraLio.core.resource
             return "https://app.obbevio.com/admin/toolDownloads";
         }
         /// <summary>
-        /// Falls back to ApiConfig's root URL when nothing is stored or the machine check fails.
+        /// Falls back to ApiConfig's root URL when nothing or an empty address is stored, or the
+        /// machine check fails.
         /// </summary>
         public string GetServerAddress()
         {
             String retrievedAddress = "";
 
-            if (Storage.Get(StorageKey.ServerAddress, ref retrievedAddress))
+            if (Storage.Get(StorageKey.ServerAddress, ref retrievedAddress) && retrievedAddress.Length > 0)
             {
                 return retrievedAddress;
             }
