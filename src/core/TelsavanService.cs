@@ -158,7 +158,10 @@ namespace RalraLio.core
         {
             StringBuilder devIdBuff = new StringBuilder();
             ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
-            foreach (ManagementObject each in mos.Get())
+            // The searcher and its results hold COM objects, so both are released here.
+            using (mos)
+            using (ManagementObjectCollection results = mos.Get())
+            foreach (ManagementObject each in results)
             {
                 object theId = each["Manufacturer"];
                 devIdBuff.Append(Convert.ToString(theId));

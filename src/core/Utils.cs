@@ -227,8 +227,10 @@ namespace RalraLio.core
         public static Bitmap TakeSnapshot(Control ctl)
         {
             Bitmap theSnapshot = new Bitmap(ctl.Size.Width, ctl.Size.Height);
-            Graphics g = Graphics.FromImage(theSnapshot);
-            g.CopyFromScreen(ctl.PointToScreen(ctl.ClientRectangle.Location), new Point(0, 0), ctl.ClientRectangle.Size);
+            using (Graphics g = Graphics.FromImage(theSnapshot))
+            {
+                g.CopyFromScreen(ctl.PointToScreen(ctl.ClientRectangle.Location), new Point(0, 0), ctl.ClientRectangle.Size);
+            }
             return theSnapshot;
         }
         /// <summary>
@@ -323,6 +325,7 @@ namespace RalraLio.core
 
             b.UnlockBits(bmData);
             bSrc.UnlockBits(bmSrc);
+            bSrc.Dispose();
 
             return true;
         }

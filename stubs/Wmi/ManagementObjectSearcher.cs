@@ -7,7 +7,7 @@ using System.IO;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string mQuery;
 
@@ -16,9 +16,9 @@ namespace System.Management
             mQuery = queryString;
         }
 
-        public IEnumerable<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            List<ManagementObject> rows = new List<ManagementObject>();
+            ManagementObjectCollection rows = new ManagementObjectCollection();
             string serial = ReadFirst("", "/sys/class/dmi/id/product_serial", "/etc/machine-id");
             // Nothing to identify the machine by: no row, as WMI with nothing to report.
             if (serial.Length > 0 && string.Equals(mQuery.Trim(), "SELECT * FROM Win32_BIOS", StringComparison.OrdinalIgnoreCase))
@@ -29,6 +29,11 @@ namespace System.Management
                 rows.Add(bios);
             }
             return rows;
+        }
+
+        /// <summary>Nothing is held outside managed memory here.</summary>
+        public void Dispose()
+        {
         }
 
         private static string ReadFirst(string fallback, params string[] paths)
@@ -43,6 +48,13 @@ namespace System.Management
                 catch (Exception) { }
             }
             return fallback;
+        }
+    }
+
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
         }
     }
 
