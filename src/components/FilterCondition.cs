@@ -192,7 +192,7 @@ namespace RalraLio.components
         /// <returns></returns>
         private string CollectConditionDescription(ColumnIdentity columnIdentity, FilterOperand filterOperand, Control control1, Control control2)
         {
-            string description = String.Format("{0}", filterOperand.name);
+            string description = filterOperand.name;
             if(control2 == null && control1 == null)
             {
                 return description;

@@ -134,7 +134,7 @@ namespace RalraLio.core
                 String theErrorStatus = "";
                 try
                 {
-                    theErrorMessage = jsonObject[String.Format("{0}", msErrorEntryKey)][String.Format("{0}", msMessageEntryKey)].ToString();
+                    theErrorMessage = jsonObject[msErrorEntryKey][msMessageEntryKey].ToString();
                 }
                 catch (Exception)
                 {
@@ -143,7 +143,7 @@ namespace RalraLio.core
                 }
                 try
                 {
-                    theErrorStatus = jsonObject[String.Format("{0}", msErrorEntryKey)][String.Format("{0}", msStatusEntryKey)].ToString();
+                    theErrorStatus = jsonObject[msErrorEntryKey][msStatusEntryKey].ToString();
                 }
                 catch (Exception)
                 {
@@ -170,8 +170,8 @@ namespace RalraLio.core
 
             if (jsonErrorCodeExists || jsonErrorMsgExists)
             {
-                String theErrorMessage = jsonErrorMsgExists ? jsonObject[String.Format("{0}", msErrorMsgKey)].ToString() : "";
-                if (jsonErrorCodeExists && jsonObject[String.Format("{0}", msErrorCodeKey)].ToString() == "401")
+                String theErrorMessage = jsonErrorMsgExists ? jsonObject[msErrorMsgKey].ToString() : "";
+                if (jsonErrorCodeExists && jsonObject[msErrorCodeKey].ToString() == "401")
                 {
                     isTokenDirty = true;
                     theErrorMessage = "用户暂未登录或账户已过期，请尝试重新登录。";
@@ -224,9 +224,9 @@ namespace RalraLio.core
                     // A missing "result" key makes the indexer return null, so ToString throws and
                     // the empty catch swallows it; jsonObj then stays set, so error checking still
                     // runs.
-                    if (jsonObj[String.Format("{0}", msResultEntryKey)].ToString() == "ok")
+                    if (jsonObj[msResultEntryKey].ToString() == "ok")
                     {
-                        jsonArrObj = (JArray)jsonObj[String.Format("{0}", msResponseEntryKey)];
+                        jsonArrObj = (JArray)jsonObj[msResponseEntryKey];
                     }
                 }
             }
@@ -285,11 +285,11 @@ namespace RalraLio.core
                 }
                 if (jsonObj != null)
                 {
-                    if (jsonObj[String.Format("{0}", msResultEntryKey)].ToString() == "ok")
+                    if (jsonObj[msResultEntryKey].ToString() == "ok")
                     {
                         if (targetString.Length != 0)
                         {   //是否开启灰度发布
-                            String grayActivitystring = jsonObj[String.Format("{0}", msResponseEntryKey)].ToString();
+                            String grayActivitystring = jsonObj[msResponseEntryKey].ToString();
                             if (targetString == grayActivitystring)
                             {
                                 result.jsonObj = jsonObj;
@@ -300,7 +300,7 @@ namespace RalraLio.core
 
                         // If "response" is a scalar or array, the cast throws and is swallowed,
                         // leaving resultjsonObj null and producing the "bad server data" message.
-                        resultjsonObj = (JObject)jsonObj[String.Format("{0}", msResponseEntryKey)];
+                        resultjsonObj = (JObject)jsonObj[msResponseEntryKey];
                     }
                 }
             }

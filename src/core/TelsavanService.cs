@@ -85,14 +85,14 @@ namespace RalraLio.core
             // Values are stored encrypted. An empty input still encrypts to a non-empty string, so
             // a saved "" reads back as present.
             string encryptedString = Utils.Encrypt(content);
-            RalraLio.Properties.LanvaVio.Default[String.Format("{0}", theKey)] = encryptedString;
+            RalraLio.Properties.LanvaVio.Default[theKey] = encryptedString;
             return true;
         }
         public static bool Save(StorageKey key, float number)
         {
             string theKey = key.Value;
             if (!IsValidKey(theKey)) { return false; }
-            RalraLio.Properties.LanvaVio.Default[String.Format("{0}", theKey)] = number;
+            RalraLio.Properties.LanvaVio.Default[theKey] = number;
             return true;
         }
         public static void Persist()
@@ -118,13 +118,13 @@ namespace RalraLio.core
             StorageKeyType keyType = GetKeyType(theKey);
             if (keyType == StorageKeyType.STRING)
             {
-                RalraLio.Properties.LanvaVio.Default[String.Format("{0}", theKey)] = "";
+                RalraLio.Properties.LanvaVio.Default[theKey] = "";
             }
         }
 
         private static bool GetStringKey(string theKey, ref string result)
         {
-            string encryptedString = (string)RalraLio.Properties.LanvaVio.Default[String.Format("{0}", theKey)];
+            string encryptedString = (string)RalraLio.Properties.LanvaVio.Default[theKey];
             // An empty value means "not set". Decrypt is skipped here, because it would throw on
             // an empty base64 payload.
             if (encryptedString.Length < 1)
@@ -206,7 +206,7 @@ namespace RalraLio.core
             if (currentMachineId.Length > 0)
             {
                 string encryptedString = Utils.Encrypt(currentMachineId);
-                RalraLio.Properties.LanvaVio.Default[String.Format("{0}", theKey)] = encryptedString;
+                RalraLio.Properties.LanvaVio.Default[theKey] = encryptedString;
             }
             Storage.Persist();
         }

@@ -322,7 +322,7 @@ namespace RalraLio.core.resource
                     {
                         // Duplicate header names overwrite each other, so only the last cell with
                         // that name survives in the row.
-                        rowObj[string.Format("{0}", headerpart[i])]
+                        rowObj[headerpart[i]]
                             = (items[i].isNull) ? null : items[i].strVal;
                     }
                     dataContent.Add(rowObj);
