@@ -81,7 +81,7 @@ namespace RalraLio.components
                     List<FilterOperand> selectionOperandsList = DatasetFilterOperands.GetSelectionOperands(isDateTime, 1);
                     List<FilterOperand> dateTimeOperandsList = DatasetFilterOperands.GetDateTimeOperands(isDateTime, 1);
 
-                    return Enumerable.ToList(Enumerable.Concat(Enumerable.Concat(genericOperandsList, selectionOperandsList), dateTimeOperandsList));
+                    return genericOperandsList.Concat(selectionOperandsList).Concat(dateTimeOperandsList).ToList();
                 }
                 else
                 {
@@ -213,10 +213,7 @@ namespace RalraLio.components
         /// </summary>
         private string GenerateKey()
         {
-            string result = "filter-${0}";
-            long seed = this.seed;
-            this.seed = seed + 1L;
-            return string.Format(result, seed);
+            return string.Format("filter-${0}", this.seed++);
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace RalraLio.components
             var button = (DatasetItemButton)sender;
 
             // Clicking the selected item again does nothing, so the preview is not reloaded.
-            if (selectedDatasetButton != (object)button)
+            if (selectedDatasetButton != button)
             {
                 if (selectedDatasetButton != null)
                 {

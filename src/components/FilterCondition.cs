@@ -249,7 +249,7 @@ namespace RalraLio.components
                         for (int i = 0; i < count; i++)
                         {
                             string separator = (i == 0 ? " " : ",");
-                            CCBoxItem selectedItem = (CCBoxItem)this.mItemsBox.CheckedItems[i];
+                            CCBoxItem selectedItem = this.mItemsBox.CheckedItems[i];
                             description += (separator + selectedItem.Name);
                         }
                         return description;
@@ -451,7 +451,7 @@ namespace RalraLio.components
             this.GetDpiXY(out dpiX, out dpiY);
             // The ratio is taken against 144 DPI, so 144 DPI gives 1.0 and 96 DPI gives about
             // 0.667; a base width of 120 then becomes Ceiling(80.0) = 80.
-            return ((float)(dpiX) / 144);
+            return dpiX / 144;
         }
         private int GetScaledSize(double size)
         {
@@ -537,8 +537,7 @@ namespace RalraLio.components
                 case EnumFilterInputType.NONE:
                     if(filterOperand.isAdvFilter)
                     {
-                        DatasetIdentity datasetIdentity2 = this.manager.GetDatasetIdentity();
-                        this.PopulateNotionLabel(this.mOperandsBox, datasetIdentity2, columnIdentity);
+                        this.PopulateNotionLabel(this.mOperandsBox, this.manager.GetDatasetIdentity(), columnIdentity);
                     }
                     break;
                 case EnumFilterInputType.TEXT:
@@ -623,8 +622,7 @@ namespace RalraLio.components
                     this.PopulateNotionLabel(scopeControl, datasetIdentity, columnIdentity);//the date picker
                     break;
                 case EnumFilterInputType.LIST:
-                    DatasetIdentity datasetIdentity2List = this.manager.GetDatasetIdentity();
-                    this.PopulateListItemsAsync(datasetIdentity2List, columnIdentity, 0, 200);//the combobox
+                    this.PopulateListItemsAsync(this.manager.GetDatasetIdentity(), columnIdentity, 0, 200);//the combobox
                     break;
             }
         }
@@ -637,8 +635,7 @@ namespace RalraLio.components
         /// <param name="isDateTime"></param>
         private async void PopulateNotionLabel(Control anchorControl, DatasetIdentity datasetIdentity, ColumnIdentity columnIdentity, bool isDateTime = true)
         {
-            Point location = new Point(0, 5);
-            location = GetRelativePosition(anchorControl, 5, false);
+            Point location = GetRelativePosition(anchorControl, 5, false);
 
             this.mNotionLabel = new Label
             {

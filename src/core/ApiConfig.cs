@@ -34,7 +34,7 @@ namespace RalraLio.core {
 
         public static String GetRootURL()
         {
-            String actualHost = new String(msHost.ToCharArray());
+            String actualHost = msHost;
             if (actualHost.EndsWith("/api/"))
             {
                 int lastIndex = actualHost.LastIndexOf("/api/");

@@ -259,7 +259,6 @@ namespace RalraLio.worksheet
             if (isStrType != null)
             {
                 hasAnyStr = isStrType
-                            .Select(s => s)
                             .Any(s => s);
             }
 
@@ -352,7 +351,6 @@ namespace RalraLio.worksheet
                 //全空标记
                 bool hasData = true;
 
-                StringBuilder stringBuilder;
                 List<CellValue> row = new List<core.CellValue>();
                 for (int j = 1; j <= colCount; j++)
                 {
@@ -377,16 +375,14 @@ namespace RalraLio.worksheet
                     //数据类型转换
                     if (isDateType != null && isDateType[j - 1])
                     {
-                        stringBuilder = new StringBuilder();
                         try
                         {
-                            stringBuilder.Append(Convert.ToDateTime(tmpValues[i, j]).ToString(dateFormat));
+                            cv.strVal = Convert.ToDateTime(tmpValues[i, j]).ToString(dateFormat);
                         }
                         catch //Excel文本型格式的日期格式无法被解析
                         {
-                            stringBuilder.Append(Convert.ToString(tmpValues[i, j]));
+                            cv.strVal = Convert.ToString(tmpValues[i, j]);
                         }
-                        cv.strVal = stringBuilder.ToString();
                     }
                     else if (isNumberType != null && isNumberType[j - 1])
                     {

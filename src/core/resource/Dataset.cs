@@ -297,7 +297,6 @@ namespace RalraLio.core.resource
         protected static JArray AssembleUploadedHeader(List<string> headerpart)
         {
             JArray header = new JArray();
-            if (header == null) return header;
             foreach (dynamic item in headerpart)
             {
                 JObject dataHead = new JObject();
