@@ -62,7 +62,7 @@ namespace RalraLio.components
         {
             if (this.mValidColumns == null)
             {
-                this.mValidColumns = this.datasetIdentity.columns.FindAll((ColumnIdentity s) => s.GetUnitType() == EnumUnitTypes.ATTRIBUTES);
+                this.mValidColumns = this.datasetIdentity.columns.FindAll(s => s.GetUnitType() == EnumUnitTypes.ATTRIBUTES);
             }
             return this.mValidColumns;
         }
@@ -138,7 +138,7 @@ namespace RalraLio.components
         /// </summary>
         public void RemoveCondition(string key)
         {
-            FilterCondition filterCondition = this.mConditions.Find((FilterCondition s) => s.GetKey() == key);
+            FilterCondition filterCondition = this.mConditions.Find(s => s.GetKey() == key);
             if (filterCondition != null && this.mConditions.Remove(filterCondition))
             {
                 filterCondition.SetManager(null);
@@ -160,10 +160,10 @@ namespace RalraLio.components
                     // no gap is left where the condition was.
                     for (int i = 0; i < this.tableLayoutPanel.RowCount; i++)
                     {
-                        FilterCondition filterCondition2 = (FilterCondition)this.tableLayoutPanel.Controls[i];
-                        if (filterCondition2 != null)
+                        FilterCondition rowCondition = (FilterCondition)this.tableLayoutPanel.Controls[i];
+                        if (rowCondition != null)
                         {
-                            this.tableLayoutPanel.SetRow(filterCondition2, i);
+                            this.tableLayoutPanel.SetRow(rowCondition, i);
                         }
                     }
                 }

@@ -154,7 +154,7 @@ namespace RalraLio.components
         public Label mNotionLabel;//hint
         private Label mHiddenLabel;//for measurement
         private int mSmallLabelWidth = 35;
-        private int mMediumnLabelWidth = 70;
+        private int mMediumLabelWidth = 70;
         private int mBigLabelWidth = 120;
         private int mComboControlWidth = 120;
         private int mCheckedComboControlWidth = 260;
@@ -379,8 +379,8 @@ namespace RalraLio.components
             this.mRevokeButton = new Button
             {
                 Text = "删除",
-                Size = new Size(mMediumnLabelWidth, sConditionHeight),
-                Location = new Point((manager.GetWidth() - mMediumnLabelWidth - mControlPadding - manager.GetRightSidePadding()), 5),
+                Size = new Size(mMediumLabelWidth, sConditionHeight),
+                Location = new Point((manager.GetWidth() - mMediumLabelWidth - mControlPadding - manager.GetRightSidePadding()), 5),
                 FlatStyle = FlatStyle.Flat,
                 AutoSize = false,
                 AutoEllipsis = true,
@@ -419,7 +419,7 @@ namespace RalraLio.components
         {
             this.mScaleRatio = this.GetScale();
             this.mSmallLabelWidth = GetScaledSize(mSmallLabelWidth);
-            this.mMediumnLabelWidth = GetScaledSize(mMediumnLabelWidth);
+            this.mMediumLabelWidth = GetScaledSize(mMediumLabelWidth);
             this.mBigLabelWidth = GetScaledSize(mBigLabelWidth);
             this.mComboControlWidth = GetScaledSize(mComboControlWidth);
             this.mCheckedComboControlWidth = GetScaledSize(mCheckedComboControlWidth);
@@ -802,16 +802,16 @@ namespace RalraLio.components
         {
             if (this.mItemsBox.HasLoadMore())
             {
-                DatasetIdentity datasetIdetity = this.manager.GetDatasetIdentity();
+                DatasetIdentity datasetIdentity = this.manager.GetDatasetIdentity();
                 ColumnIdentity columnIdentity = GetCurrentField();
-                if(columnIdentity == null || datasetIdetity == null)
+                if(columnIdentity == null || datasetIdentity == null)
                 {
                     return;
                 }
                 this.Disable();
                 int inputsVersion = this.mInputsVersion;
                 ColumnData columnData = await TelsavanExcelAPI.GetColumnDataAsync(Globals.ThisAddIn.currentUser.GetToken(),
-                                                    datasetIdetity.dsId, columnIdentity.fdId, this.mListItemModel.count, 200);
+                                                    datasetIdentity.dsId, columnIdentity.fdId, this.mListItemModel.count, 200);
                 this.Enable();
                 if (inputsVersion != this.mInputsVersion)
                 {

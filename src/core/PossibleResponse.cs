@@ -4,7 +4,7 @@ namespace RalraLio.core {
     using Newtonsoft.Json.Linq;
 
     public class PossibleResponse {
-        public string errorMesage { get; set; }
+        public string errorMessage { get; set; }
         public bool isTokenDirty = false;
         public PossibleResponse() { }
     }

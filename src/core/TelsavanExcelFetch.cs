@@ -192,14 +192,14 @@ namespace RalraLio.core
             return response.StatusCode == System.Net.HttpStatusCode.Unauthorized;
         }
         /// <summary>
-        /// The result carries either jsonArrObj with a null errorMesage, or an error text. Invalid
+        /// The result carries either jsonArrObj with a null errorMessage, or an error text. Invalid
         /// JSON, a missing "result", or a "response" that is not an array all end in the generic
         /// "bad server data" message, worded with infoEntity when it is non-empty.
         /// </summary>
         public async static Task<PossibleArrayResponse> HandlePossibleArrayResponse(HttpResponseMessage httpResponse, string infoEntity)
         {
             var result = new PossibleArrayResponse();
-            result.errorMesage = "";
+            result.errorMessage = "";
             result.jsonArrObj = null;
             String errorMessage = "";
             //1. handle data set schema 
@@ -239,7 +239,7 @@ namespace RalraLio.core
             // precedence over the payload.
             if (jsonObj != null && !TelsavanExcelFetch.CheckResponseWithErrorCode(jsonObj, ref errorMessage, ref isTokenDirty))
             {
-                result.errorMesage = errorMessage;
+                result.errorMessage = errorMessage;
                 result.isTokenDirty = isTokenDirty;
                 return result;
             }
@@ -248,11 +248,11 @@ namespace RalraLio.core
             if (jsonArrObj != null)
             {
                 result.jsonArrObj = jsonArrObj;
-                result.errorMesage = null;
+                result.errorMessage = null;
             }
             else
             {
-                result.errorMesage = infoEntity.Length == 0 ? "服务器返回了错误的信息" : string.Format("服务器返回的{0}不正确", infoEntity);
+                result.errorMessage = infoEntity.Length == 0 ? "服务器返回了错误的信息" : string.Format("服务器返回的{0}不正确", infoEntity);
             }
             return result;
         }
@@ -264,7 +264,7 @@ namespace RalraLio.core
         public async static Task<PossibleObjectResponse> HandlePossibleObjectResponse(HttpResponseMessage httpResponse, string infoEntity = "", string targetString = "")
         {
             var result = new PossibleObjectResponse();
-            result.errorMesage = "";
+            result.errorMessage = "";
             result.jsonObj = null;
             String errorMessage = "";
             //1. handle data set schema 
@@ -293,7 +293,7 @@ namespace RalraLio.core
                             if (targetString == grayActivitystring)
                             {
                                 result.jsonObj = jsonObj;
-                                result.errorMesage = null;
+                                result.errorMessage = null;
                                 return result;
                             }
                         }
@@ -311,7 +311,7 @@ namespace RalraLio.core
             isTokenDirty = false;
             if (jsonObj != null && !TelsavanExcelFetch.CheckResponseWithErrorCode(jsonObj, ref errorMessage, ref isTokenDirty))
             {
-                result.errorMesage = errorMessage;
+                result.errorMessage = errorMessage;
                 result.isTokenDirty = isTokenDirty;
                 return result;
             }
@@ -320,11 +320,11 @@ namespace RalraLio.core
             if (resultjsonObj != null)
             {
                 result.jsonObj = resultjsonObj;
-                result.errorMesage = null;
+                result.errorMessage = null;
             }
             else
             {
-                result.errorMesage = infoEntity.Length == 0 ? "服务器返回了错误的信息" : string.Format("服务器返回的{0}不正确", infoEntity);
+                result.errorMessage = infoEntity.Length == 0 ? "服务器返回了错误的信息" : string.Format("服务器返回的{0}不正确", infoEntity);
             }
             return result;
         }

@@ -48,7 +48,7 @@ namespace RalraLio.worksheet
 
             //在工作表第二行开始写下具体数据
             object[,] dataRows = datasetData.GetRows();
-            WriteMutipleDimensionArrayToWorksheet(dataRows, targetSheet, 2, 1);
+            WriteMultipleDimensionArrayToWorksheet(dataRows, targetSheet, 2, 1);
 
             //排序
             int rowCount = dataRows.GetLength(0);
@@ -69,7 +69,7 @@ namespace RalraLio.worksheet
         /// </summary>
         private void SortData(Excel.Range dataRange, object[,] dataRows)
         {
-            Excel.Range headerRange = dataRange.Columns;
+            Excel.Range columns = dataRange.Columns;
             // A single row needs no sort.
             if (dataRange.Rows.Count <= 1)
             {
@@ -79,9 +79,9 @@ namespace RalraLio.worksheet
             {
                 // Up to the first three columns are used as sort keys, ascending in column order.
                 // Type.Missing leaves a key unused when there are fewer columns.
-                object key1 = headerRange.Count >= 1 ? dataRange.Columns[1] : Type.Missing;
-                object key2 = headerRange.Count >= 2 ? dataRange.Columns[2] : Type.Missing;
-                object key3 = headerRange.Count >= 3 ? dataRange.Columns[3] : Type.Missing;
+                object key1 = columns.Count >= 1 ? dataRange.Columns[1] : Type.Missing;
+                object key2 = columns.Count >= 2 ? dataRange.Columns[2] : Type.Missing;
+                object key3 = columns.Count >= 3 ? dataRange.Columns[3] : Type.Missing;
                 // The range holds only data rows, so the header flag is xlNo. Sorting the whole
                 // Resize range keeps the cells of each row together.
                 dataRange.Sort(
@@ -349,7 +349,7 @@ namespace RalraLio.worksheet
             for (int i = 1; i <= rowCount - 1; i++)
             {
                 //全空标记
-                bool hasData = true;
+                bool isEmptyRow = true;
 
                 List<CellValue> row = new List<core.CellValue>();
                 for (int j = 1; j <= colCount; j++)
@@ -369,7 +369,7 @@ namespace RalraLio.worksheet
                     }
                     else
                     {
-                        hasData = false;
+                        isEmptyRow = false;
                     }
 
                     //数据类型转换
@@ -419,7 +419,7 @@ namespace RalraLio.worksheet
                 }
 
                 //跳过中间的一些空行
-                if (hasData)
+                if (isEmptyRow)
                 {
                     continue;
                 }
@@ -491,7 +491,7 @@ namespace RalraLio.worksheet
         /// <summary>
         /// 声明一个方法，用来将二维数组写入工作表中
         /// </summary>
-        public void WriteMutipleDimensionArrayToWorksheet(
+        public void WriteMultipleDimensionArrayToWorksheet(
             object[,] arr,
             Excel.Worksheet worksheet,
             int startRow, int startCol)

@@ -122,10 +122,10 @@ namespace RalraLio.worksheet
 
         public static void SetWorksheetCustomProperty(Worksheet sheet, string propertyName, Object value)
         {
-            CustomProperty customPropertyI = GetWorksheetCustomProperty(sheet, propertyName);
-            if (customPropertyI != null)
+            CustomProperty customProperty = GetWorksheetCustomProperty(sheet, propertyName);
+            if (customProperty != null)
             {
-                customPropertyI.Value = value;
+                customProperty.Value = value;
             }
             else
             {

@@ -56,12 +56,12 @@ namespace RalraLio.Tests
         {
             PossibleArrayResponse array = TestHost.Wait(TelsavanExcelFetch.HandlePossibleArrayResponse(Reply(body), "数据列表"));
             Assert.False(array.IsValid());
-            Assert.Equal(message, array.errorMesage);
+            Assert.Equal(message, array.errorMessage);
             Assert.Equal(dirty, array.isTokenDirty);
 
             PossibleObjectResponse obj = TestHost.Wait(TelsavanExcelFetch.HandlePossibleObjectResponse(Reply(body.Replace("{\"a\":1}", "[1]"))));
             Assert.False(obj.IsValid());
-            Assert.Equal(message.Replace("服务器返回的数据列表不正确", "服务器返回了错误的信息"), obj.errorMesage);
+            Assert.Equal(message.Replace("服务器返回的数据列表不正确", "服务器返回了错误的信息"), obj.errorMessage);
             Assert.Equal(dirty, obj.isTokenDirty);
         }
 
@@ -70,7 +70,7 @@ namespace RalraLio.Tests
         {
             PossibleObjectResponse result = TestHost.Wait(TelsavanExcelFetch.HandlePossibleObjectResponse(Reply("{\"result\":\"ok\",\"response\":\"Finished\"}"), "", "Finished"));
             Assert.True(result.IsValid());
-            Assert.Null(result.errorMesage);
+            Assert.Null(result.errorMessage);
             Assert.Equal("Finished", (string)result.jsonObj["response"]);
         }
 

@@ -88,7 +88,7 @@ namespace RalraLio.core.resource
             {
                 var res = await TelsavanExcelFetch.HandlePossibleObjectResponse(response, "");
                 IsTokenDirty = res.isTokenDirty;
-                ErrorDesc = res.errorMesage;
+                ErrorDesc = res.errorMessage;
                 if (res.IsValid())
                 {
                     appInfo = res.jsonObj.ToObject<AppInfo>();

@@ -106,7 +106,7 @@ namespace RalraLio.core.resource
                 }
 
                 columnData.IsTokenDirty = msg.isTokenDirty;
-                errorDesc = msg.errorMesage;
+                errorDesc = msg.errorMessage;
             }
 
             // A token counts as dirty if either the response body or the HTTP response marks it
@@ -131,11 +131,11 @@ namespace RalraLio.core.resource
             }
             // Each inner list is one row of the column; null rows are skipped and empty rows yield
             // "", so the output can be shorter than result.
-            foreach (List<string> col in result)
+            foreach (List<string> row in result)
             {
-                if (col == null) continue;
+                if (row == null) continue;
                 //So far, we are only interested in the first value
-                string value = col.Count > 0 ? col[0] : "";
+                string value = row.Count > 0 ? row[0] : "";
                 storage.Add(value);
             }
             return storage;

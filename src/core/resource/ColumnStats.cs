@@ -120,7 +120,7 @@ namespace RalraLio.core.resource
                 }
 
                 columnStats.IsTokenDirty = msg.isTokenDirty;
-                errorDesc = msg.errorMesage;
+                errorDesc = msg.errorMessage;
             }
 
             // Either the body's flag or the HTTP response can mark the token dirty; neither clears

@@ -100,7 +100,7 @@ namespace RalraLio.core.resource
             {
                 PossibleObjectResponse result = await TelsavanExcelFetch.HandlePossibleObjectResponse(response);
                 dataset.IsTokenDirty = result.isTokenDirty;
-                errorMessage = result.errorMesage;
+                errorMessage = result.errorMessage;
                 if (result.IsValid())
                 {
                     dataset.mData = result.jsonObj;
@@ -280,7 +280,7 @@ namespace RalraLio.core.resource
                 PossibleObjectResponse result =
                     await TelsavanExcelFetch.HandlePossibleObjectResponse(response, "", "Finished");
                 IsTokenDirty = result.isTokenDirty;
-                errorMessage = result.errorMesage;
+                errorMessage = result.errorMessage;
                 if (result.IsValid())
                 {
                     mIsUploaded = true;
@@ -315,9 +315,9 @@ namespace RalraLio.core.resource
                 {
                     // Extra cells beyond the header count are dropped and short rows simply lack
                     // the missing keys, so each row object has at most one key per header.
-                    int iVobj = Math.Min(headerpart.Count, items.Count);
+                    int cellCount = Math.Min(headerpart.Count, items.Count);
                     JObject rowObj = new JObject();
-                    for (int i = 0; i < iVobj; i++)
+                    for (int i = 0; i < cellCount; i++)
                     {
                         // Duplicate header names overwrite each other, so only the last cell with
                         // that name survives in the row.

@@ -88,9 +88,9 @@ namespace RalraLio.core.resource
                     tableList.mIsReady = true;
                     return;
                 }
-                else if (possibleResp.errorMesage != null)
+                else if (possibleResp.errorMessage != null)
                 {
-                    errorMessage = possibleResp.errorMesage;
+                    errorMessage = possibleResp.errorMessage;
                 }
             }
        

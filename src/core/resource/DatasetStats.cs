@@ -96,7 +96,7 @@ namespace RalraLio.core.resource
                 }
 
                 datasetStats.IsTokenDirty = msg.isTokenDirty;
-                errorDesc = msg.errorMesage;
+                errorDesc = msg.errorMessage;
             }
 
             // A dirty token from the body or from the HTTP response both count.

@@ -65,7 +65,7 @@ namespace RalraLio.core.user
                         mUserInfo = userInfo;
                         return true;
                     }
-                    errorMessage = result.errorMesage ?? "";
+                    errorMessage = result.errorMessage ?? "";
                 }
                 ErrorDesc = errorMessage.Length > 0 ? errorMessage : string.Format("网络错误，错误码为：{0}", response.StatusCode.ToString());
             }
@@ -91,7 +91,7 @@ namespace RalraLio.core.user
                 HttpRequestMessage request = TelsavanExcelFetch.NewTokenizedRequestMessage(HttpMethod.Post, ApiConfig.GetEndPoint(EndPoints.SIGN_OUT), token);
                 HttpResponseMessage response = await client.SendAsync(request);
                 PossibleObjectResponse result = await TelsavanExcelFetch.HandlePossibleObjectResponse(response);
-                ErrorDesc = result.errorMesage;
+                ErrorDesc = result.errorMessage;
                 return result.IsValid();
             }
             catch (Exception e)
