@@ -586,7 +586,7 @@ namespace RalraLio.components
                         Location = GetRelativePosition(this.mOperandsBox, 5, false),
                         CustomFormat = Utils.GetSupportedDateTimeFormat(),
                         Format = DateTimePickerFormat.Custom,
-                        BackColor = Color.FromArgb(218, 232, 225)
+                        BackColor = ColoredCombo.sConditionColor
                     };
                     this.mDateTimePickerInput1.ValueChanged += this.conditionChangedEvent;
                     this.Controls.Add(this.mDateTimePickerInput1);
@@ -610,7 +610,7 @@ namespace RalraLio.components
                             Location = GetRelativePosition(this.mRangeLabel, 5, true),
                             CustomFormat = Utils.GetSupportedDateTimeFormat(),
                             Format = DateTimePickerFormat.Custom,
-                            BackColor = Color.FromArgb(218, 232, 225)
+                            BackColor = ColoredCombo.sConditionColor
                         };
                         this.mDateTimePickerInput2.ValueChanged += this.conditionChangedEvent;
                         this.Controls.Add(this.mDateTimePickerInput2);

@@ -202,7 +202,6 @@ namespace RalraLio.core
             result.errorMessage = "";
             result.jsonArrObj = null;
             String errorMessage = "";
-            //1. handle data set schema 
             var content = await httpResponse.Content.ReadAsStringAsync();
             JObject jsonObj = null;
             JArray jsonArrObj = null;
@@ -267,7 +266,6 @@ namespace RalraLio.core
             result.errorMessage = "";
             result.jsonObj = null;
             String errorMessage = "";
-            //1. handle data set schema 
             var content = await httpResponse.Content.ReadAsStringAsync();
             JObject jsonObj = null;
             JObject resultjsonObj = null;
